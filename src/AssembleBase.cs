@@ -308,6 +308,7 @@ namespace Assemble.Desktop.WpfControl.Models
             _propertyValues = null;
             _grid = null;
             _columns = null;
+            _userRole = null;
         }
         /// <summary>
         /// Return the current grid
@@ -598,6 +599,7 @@ namespace Assemble.Desktop.WpfControl.Models
             _propertyValues = null;
             _columns = null;
             _grid = null;
+            _userRole = null;
         }
         /// <summary>
         /// Change the Active view

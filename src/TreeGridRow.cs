@@ -31,7 +31,7 @@ namespace Assemble.Desktop.WpfControl.Models {
         /// The row dictionary must hold "Id", "tree_level" and every column Id, or the lookups
         /// throw; tree_level must parse as an integer.
         /// </summary>
-        public TreeGridRow(Dictionary<string, string> row, List<FederatedColumn> gridColumns, TreeGridNode parent, FederatedView view) {
+        public TreeGridRow(Dictionary<string, string> row, List<FederatedColumn> gridColumns, TreeGridNode parent, FederatedView view = null) {
             Visible = true;
             this.RowId = row[_rowId];
             this.RowLevel = int.Parse(row[_treeLevel]);
