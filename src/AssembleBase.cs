@@ -167,7 +167,7 @@ namespace Assemble.Desktop.WpfControl.Models
             try
             {
                 await _projectsSemaphore.WaitAsync();
-                _projects = await GetClient().Result.Projects.GetAllAsync();
+                _projects = await (await GetClient()).Projects.GetAllAsync();
                 return _projects;
             }
             catch (Exception ex)
@@ -194,7 +194,7 @@ namespace Assemble.Desktop.WpfControl.Models
             try
             {
                 await _viewsSemaphore.WaitAsync();
-                _views = await GetClient().Result.Projects.GetAllViewsAsync(_project);
+                _views = await (await GetClient()).Projects.GetAllViewsAsync(_project);
                 return _views;
             }
             finally
@@ -227,6 +227,9 @@ namespace Assemble.Desktop.WpfControl.Models
                 // The semaphore lets only one sign-in run at a time; the expiry check above runs
                 // before it is taken.
                 await _clientSemaphore.WaitAsync();
+                // A sign-in that ran while this call waited has already set a fresh client.
+                if (_client != null)
+                    return _client;
                 string authority = await AssembleCredentials.GetAuthority(_loginParams.URI);
                 var cred = AssembleCredentials.Authorize(
                     authority, GetAppName(), _loginParams.URI, _loginParams.UserName, autoLogin);
@@ -329,7 +332,7 @@ namespace Assemble.Desktop.WpfControl.Models
                 await _propertiesSemaphore.WaitAsync();
                 // Properties come only from the first selected model's active version. First
                 // throws if the view has no selected models.
-                _properties = (await GetClient().Result.ModelVersions.GetPropertiesAsync(
+                _properties = (await (await GetClient()).ModelVersions.GetPropertiesAsync(
                GetView()
                    .SelectedModels.First().ActiveVersionId
                )).ToList();
@@ -357,23 +360,24 @@ namespace Assemble.Desktop.WpfControl.Models
                 return _columns;
             try
             {
-                _columnsSemaphore.Wait();
-                // The list is copied so AddRange never changes the shared static list.
-                _columns = new List<FederatedColumn>(_standardGridCoumns);
+                await _columnsSemaphore.WaitAsync();
+                // The list is copied so AddRange never changes the shared static list. It is
+                // cached only once complete.
+                var columns = new List<FederatedColumn>(_standardGridCoumns);
                 var appSpecific = GetAppSpecificColumns();
                 if (appSpecific != null)
                 {
-                    _columns.AddRange(appSpecific);
+                    columns.AddRange(appSpecific);
                 }
                 var props = await GetProperties();
                 var propIds = new HashSet<string>(props.Select(p => p.Id));
                 // View columns are kept only when a property of the first selected model has that
                 // id, and the Colors column is always dropped. The final order is standard
                 // columns, app-specific columns, then view columns.
-                _columns.AddRange(GetView()
+                columns.AddRange(GetView()
                     .AdditionalColumns
                     .Where(fvc => fvc.Id != _colors && propIds.Contains(fvc.Id)));
-                return _columns;
+                return _columns = columns;
             }
             finally
             {
@@ -410,7 +414,7 @@ namespace Assemble.Desktop.WpfControl.Models
                 ExpandLevel = GetView().Grouping?.Properties.Count + 2 ?? 1, // for plus item and instance
                 AdditionalColumns = columns,
             };
-            var vals = await GetClient().Result.Data.GetGridDataAsync(GetView().ProjectId, req);
+            var vals = await (await GetClient()).Data.GetGridDataAsync(GetView().ProjectId, req);
             // Cleansing must run before the tree is built, so that keys such as RowType,
             // tree_level and the activity id match the constants used below.
             CleanseGridData(vals);
@@ -420,7 +424,7 @@ namespace Assemble.Desktop.WpfControl.Models
             // _grid keeps the old rows.
             _grid = new ObservableCollection<TreeGridRow>();
             HoopsViewerIdToRowDict = new Dictionary<string, TreeGridRow>();
-            foreach (var r in vals.Rows)
+            foreach (var r in vals.Rows ?? new List<Dictionary<string, string>>())
             {
                 await GetTreeGrid(currentNodes, r, viewObjectsIds);
             }
@@ -614,7 +618,7 @@ namespace Assemble.Desktop.WpfControl.Models
                 await _viewSemaphore.WaitAsync();
                 // The view is fetched by id even when the same view is passed, so changed models,
                 // rules or columns are picked up.
-                _view = await GetClient().Result.Views.GetOneAsync(view.Id.ToString());
+                _view = await (await GetClient()).Views.GetOneAsync(view.Id.ToString());
             }
             finally
             {
@@ -643,7 +647,7 @@ namespace Assemble.Desktop.WpfControl.Models
             try
             {
                 await _userRoleSemaphore.WaitAsync();
-                _userRole = await GetClient().Result.Projects.
+                _userRole = await (await GetClient()).Projects.
                 GetUserRoleAsync(_project.Id);
                 // A null role is logged but not cached, so the next call asks again.
                 if (_userRole == null)
@@ -689,7 +693,7 @@ namespace Assemble.Desktop.WpfControl.Models
                 ExpandLevel = GetView().Grouping?.Properties.Count + 2 ?? 1, // for plus item and instance
                 AdditionalColumns = GetView().AdditionalColumns.Concat(_sourceIDColumns).ToList(),
             };
-            GridDataSlim vals = await GetClient().Result.Data.GetGridDataAsync(
+            GridDataSlim vals = await (await GetClient()).Data.GetGridDataAsync(
                 GetView().ProjectId, req);
             var oids = new HashSet<AssembleId>();
             // No rows means nothing matched, so an empty set is returned before cleansing.
@@ -778,7 +782,7 @@ namespace Assemble.Desktop.WpfControl.Models
                 SelectedRowIds = ids,
                 SelectedRowLevels = levels,
             };
-            return await GetClient().Result.Data.GetGridRowProperties(GetView().ProjectId, req);
+            return await (await GetClient()).Data.GetGridRowProperties(GetView().ProjectId, req);
         }
         /// <summary>
         /// Indicates whether the user is allowed to publish
@@ -800,10 +804,12 @@ namespace Assemble.Desktop.WpfControl.Models
             {
                 _propertyValues = new Dictionary<string, List<string>>();
             }
-            // The lock guards only the dictionary; the fetch runs outside it.
-            lock (_propertyValues)
+            // The lock guards only the dictionary; the fetch runs outside it. A SetView or
+            // SetProject during the fetch drops the cache, so this call keeps its own reference.
+            var propertyValues = _propertyValues;
+            lock (propertyValues)
             {
-                if (_propertyValues.TryGetValue(id, out var values))
+                if (propertyValues.TryGetValue(id, out var values))
                 {
                     return values;
                 }
@@ -820,15 +826,15 @@ namespace Assemble.Desktop.WpfControl.Models
                     new FederatedColumn { Id = id, Type="string" }
                 }
             };
-            var gd = await GetClient().Result.Data.GetGridDataAsync(GetView().ProjectId, req);
+            var gd = await (await GetClient()).Data.GetGridDataAsync(GetView().ProjectId, req);
             CleanseGridData(gd); // Use _siteActivityId if required
             var vals = new HashSet<string>();
             // Every returned row adds its value for id, and the set keeps each value once. A row
             // without that key throws.
-            gd.Rows.ForEach(r => vals.Add(r[id]));
-            lock (_propertyValues)
+            gd.Rows?.ForEach(r => vals.Add(r[id]));
+            lock (propertyValues)
             {
-                return _propertyValues[id] = vals.ToList();
+                return propertyValues[id] = vals.ToList();
             }
         }
         /// <summary>
@@ -843,6 +849,7 @@ namespace Assemble.Desktop.WpfControl.Models
         {
             if (disposing)
             {
+                _client?.Dispose();
                 _clientSemaphore.Dispose();
                 _columnsSemaphore.Dispose();
                 _projectsSemaphore.Dispose();

@@ -17,7 +17,12 @@ namespace Assemble.Api.Auth
         public DateTime ExpirationDateUtc { get; private set; }
         public Uri SiteUri { get; set; }
 
-        public static Task<string> GetAuthority(string uri) => Task.FromResult(uri);
+        /// <summary>Answers later, on the caller's context, as a lookup over the network does.</summary>
+        public static async Task<string> GetAuthority(string uri)
+        {
+            await Task.Yield();
+            return uri;
+        }
 
         /// <summary>
         /// Stands in for the sign-in prompt; with autoLogin only a remembered user is signed in.

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using Assemble.Desktop.Common;
 using Assemble.Desktop.Common.Models;
@@ -42,6 +44,30 @@ public class AssembleBaseTests
         return (app, await app.LoadView());
     }
 
+    /// <summary>A UI thread: one thread that runs the work and every continuation posted back to it.</summary>
+    sealed class UiThread : SynchronizationContext
+    {
+        readonly BlockingCollection<Action> _posted = new BlockingCollection<Action>();
+        public override void Post(SendOrPostCallback d, object state) => _posted.Add(() => d(state));
+
+        public static T Run<T>(Func<Task<T>> work)
+        {
+            Task<T> task = null;
+            var ui = new UiThread();
+            var thread = new Thread(() =>
+            {
+                SetSynchronizationContext(ui);
+                task = work();
+                task.ContinueWith(_ => ui._posted.CompleteAdding(), TaskScheduler.Default);
+                foreach (var action in ui._posted.GetConsumingEnumerable())
+                    action();
+            }) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(10)), "the UI thread is blocked");
+            return task.GetAwaiter().GetResult();
+        }
+    }
+
     static TreeGridRow Instance(TestApp app, string rowId) => app.HoopsViewerIdToRowDict.Values.Single(r => r.RowId == rowId);
 
     [Fact]
@@ -51,6 +77,8 @@ public class AssembleBaseTests
         var client = await app.Login();
         Assert.NotNull(client);
         Assert.Same(client, await app.Login(autoLogin: true));
+        // the first call on a UI thread signs in without blocking that thread
+        Assert.Equal(2, UiThread.Run(async () => (await (await App(projectId: null)).GetProjects()).Count()));
 
         var refused = await App("eve@example.com", projectId: null);
         Assert.Null(await refused.Login());
@@ -133,6 +161,12 @@ public class AssembleBaseTests
         var (walls, _) = await Loaded("Walls");
         var wall = Assert.IsType<TreeGridNode>(Assert.Single(walls.GetGrid()));
         Assert.Equal(new[] { "a1", "a2", "a3" }, wall.Children.Select(r => r.RowId));
+
+        // a view whose rules match nothing loads an empty grid
+        var nothing = await App(view: "Walls");
+        nothing.GetView().VisibilityRules.Rules[0] = new Rule("Category", new[] { new Condition(Operator.EqualTo, "Roof") });
+        Assert.Empty((await nothing.LoadView()).ViewerIds);
+        Assert.Empty(nothing.GetGrid());
     }
 
     [Fact]
