@@ -90,7 +90,7 @@ namespace Assemble.Desktop.WpfControl.Models
         /// <summary>
         /// This list is shared by every instance; GetColumns copies it before adding to it.
         /// </summary>
-        static List<FederatedColumn> _standardGridCoumns = new List<FederatedColumn>
+        static List<FederatedColumn> _standardGridColumns = new List<FederatedColumn>
         {
             new FederatedColumn{ Id = _assembleName, Type = "string" },
             new FederatedColumn{ Id = _takeOffQuantity, Type = "numeric" },
@@ -150,7 +150,7 @@ namespace Assemble.Desktop.WpfControl.Models
         /// </summary>
         public Project GetProject() => _project;
         /// <summary>
-        /// Access the currenles Assemble federated view
+        /// Access the current Assemble federated view
         /// </summary>
         public FederatedView GetView() => _view;
         /// <summary>
@@ -337,7 +337,7 @@ namespace Assemble.Desktop.WpfControl.Models
                    .SelectedModels.First().ActiveVersionId
                )).ToList();
 
-                //See CleanData:_siteActivityId for information
+                //See CleanseRowData:_siteActivityId for information
                 var activityIdProp = _properties.FirstOrDefault(p => Regex.Match(p.Id, _activityIdRegex).Success);
                 if (activityIdProp != null)
                 {
@@ -363,7 +363,7 @@ namespace Assemble.Desktop.WpfControl.Models
                 await _columnsSemaphore.WaitAsync();
                 // The list is copied so AddRange never changes the shared static list. It is
                 // cached only once complete.
-                var columns = new List<FederatedColumn>(_standardGridCoumns);
+                var columns = new List<FederatedColumn>(_standardGridColumns);
                 var appSpecific = GetAppSpecificColumns();
                 if (appSpecific != null)
                 {
@@ -400,10 +400,10 @@ namespace Assemble.Desktop.WpfControl.Models
             var columns = _sourceIDColumns.Concat(GetView().AdditionalColumns).ToList();
             // Columns are sent in this order: SourceId, SourceDocumentId, the view's columns, then
             // app-specific columns. ExpandLevel follows the same rule as in SelectByRule.
-            var addtionalCols = GetAppSpecificColumns();
-            if (addtionalCols != null)
+            var additionalCols = GetAppSpecificColumns();
+            if (additionalCols != null)
             {
-                columns.AddRange(addtionalCols);
+                columns.AddRange(additionalCols);
             }
             // Now retrieve the actual data
             var req = new GridDataRequest
@@ -769,12 +769,12 @@ namespace Assemble.Desktop.WpfControl.Models
         {
             // Only the first selected viewer id is used. An empty set, or an id not loaded by
             // LoadView, throws.
-            var assembleId = HoopsViewerIdToRowDict[viewerSelectedIds.ElementAt(0)];
+            var row = HoopsViewerIdToRowDict[viewerSelectedIds.ElementAt(0)];
 
             // Details are requested for a single row at its own level in its model version.
-            List<int> vids = new List<int> { (int)assembleId.AssembleId.ModelVersionId };
-            List<string> ids = new List<string> { assembleId.RowId };
-            List<int> levels = new List<int> { assembleId.RowLevel };
+            List<int> vids = new List<int> { (int)row.AssembleId.ModelVersionId };
+            List<string> ids = new List<string> { row.RowId };
+            List<int> levels = new List<int> { row.RowLevel };
             DetailsRequest req = new DetailsRequest
             {
                 VersionIds = vids.ToArray(),
