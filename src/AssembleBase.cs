@@ -579,8 +579,7 @@ namespace Assemble.Desktop.WpfControl.Models
                     _siteActivityId = prop;
                     prop = Regex.Replace(prop, _activityIdRegex, _activityId);
                 }
-                var val = pair.Value;
-                cleanRow[prop] = val;
+                cleanRow[prop] = pair.Value;
             }
             return cleanRow;
         }
@@ -772,15 +771,12 @@ namespace Assemble.Desktop.WpfControl.Models
             var row = HoopsViewerIdToRowDict[viewerSelectedIds.ElementAt(0)];
 
             // Details are requested for a single row at its own level in its model version.
-            List<int> vids = new List<int> { (int)row.AssembleId.ModelVersionId };
-            List<string> ids = new List<string> { row.RowId };
-            List<int> levels = new List<int> { row.RowLevel };
             DetailsRequest req = new DetailsRequest
             {
-                VersionIds = vids.ToArray(),
+                VersionIds = new[] { (int)row.AssembleId.ModelVersionId },
                 GroupingId = GetView().Grouping?.Id,
-                SelectedRowIds = ids,
-                SelectedRowLevels = levels,
+                SelectedRowIds = new List<string> { row.RowId },
+                SelectedRowLevels = new List<int> { row.RowLevel },
             };
             return await (await GetClient()).Data.GetGridRowProperties(GetView().ProjectId, req);
         }
