@@ -68,7 +68,7 @@ namespace Assemble.Desktop.WpfControl.Models
         /// </summary>
         SemaphoreSlim _propertiesSemaphore = new SemaphoreSlim(1);
 
-        protected static readonly List<FederatedColumn> _sourceIDColumns = new List<FederatedColumn> { new FederatedColumn { Id = "SourceId", Type="numeric" }, new FederatedColumn { Id = "SourceDocumentId", Type="numeric" } };
+        protected static readonly List<FederatedColumn> _sourceIDColumns = new List<FederatedColumn> { new FederatedColumn { Id = _sourceId, Type="numeric" }, new FederatedColumn { Id = _sourceDocumentId, Type="numeric" } };
         /// <summary>
         /// Reserved value for coloring rows
         /// </summary>
